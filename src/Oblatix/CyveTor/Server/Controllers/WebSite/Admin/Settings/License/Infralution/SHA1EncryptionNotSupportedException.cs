@@ -1,0 +1,17 @@
+using System;
+
+namespace Oblatix.CyveTor.Server.Controllers.WebSite.Admin.Settings.License.Infralution;
+
+/// <summary>
+/// Raised when a license relies on a kind of encryption that license checking cannot handle.
+/// </summary>
+public class SHA1EncryptionNotSupportedException : Exception
+{
+    public SHA1EncryptionNotSupportedException() {}
+
+    public SHA1EncryptionNotSupportedException(string message)
+        : base(message) {}
+
+    public SHA1EncryptionNotSupportedException(string message, Exception inner)
+        : base(message, inner) {}
+}

@@ -1,0 +1,89 @@
+using System.Threading;
+using System.Threading.Tasks;
+using Oblatix.CyveTor.Server.AppSettingsProvider;
+using Oblatix.CyveTor.Server.Security;
+using Oblatix.CyveTor.Shared.AppSettings;
+using Oblatix.CyveTor.Shared.Screenshots.Settings;
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Mvc;
+
+namespace Oblatix.CyveTor.Server.Controllers.WebSite.Admin.Settings.Screenshots
+{
+    [Route("ui-api/screenshotsSettings")]
+    [Authorize]
+    public class ScreenshotsSettingsController: Controller
+    {
+        private readonly IAuthorizationTokenAccessor _authorizationTokenAccessor;
+        private readonly IGlobalAppSettingsSnapshot _appSettingsSnapshot;
+        private readonly GlobalAppSettings _globalAppSettings;
+
+        public ScreenshotsSettingsController(
+            IAuthorizationTokenAccessor authorizationTokenAccessor,
+            IGlobalAppSettingsSnapshot appSettingsSnapshot,
+            GlobalAppSettings globalAppSettings)
+        {
+            _authorizationTokenAccessor = authorizationTokenAccessor;
+            _appSettingsSnapshot = appSettingsSnapshot;
+            _globalAppSettings = globalAppSettings;
+        }
+
+        [HttpGet]
+        [Route("")]
+        public ScreenshotsSettingsViewModel GetScreenshotsSettings(CancellationToken cancellationToken)
+        {
+            var appSettingsSnapshot = _globalAppSettings.GetSnapshot();
+            _authorizationTokenAccessor.Token.AssertAuthorized(Operation.EditScreenshotsSettings);
+            var screenshotsSettings = appSettingsSnapshot.GetScreenshotsSettings();
+
+            return appSettingsSnapshot.AuthenticationType() == "OpenIdConnect"
+                ? new ScreenshotsSettingsViewModel
+                {
+                    Enabled = screenshotsSettings.Enabled,
+                }
+                : new ScreenshotsSettingsViewModel
+                {
+                    Enabled = screenshotsSettings.Enabled,
+                    KeepDays = screenshotsSettings.KeepDays,
+                    Dir = screenshotsSettings.Dir
+                };
+        }
+
+        [HttpPost]
+        [Route("")]
+        public async Task SaveScreenshotsSettings(
+            bool screenshotsEnabled, string path, bool isPathDefault, int? daysLimitValue)
+        {
+            _authorizationTokenAccessor.Token.AssertAuthorized(Operation.EditScreenshotsSettings);
+
+            if (_appSettingsSnapshot.AuthenticationType() == "OpenIdConnect")
+            {
+                return;
+            }
+
+            if (screenshotsEnabled)
+            {
+                using ( var globalAppSettings = await _globalAppSettings.GetUpdaterForGlobalScopeAsync())
+                {
+                    globalAppSettings.SetScreenshotsSettings(
+                        new ScreenshotsSettings(true, isPathDefault ? null : path, null, daysLimitValue, true));
+                    await globalAppSettings.CommitAsync();
+                }
+            }
+            else
+            {
+                using (var globalAppSettings = await _globalAppSettings.GetUpdaterForGlobalScopeAsync())
+                {
+                    globalAppSettings.SetScreenshotsEnabled(screenshotsEnabled);
+                    await globalAppSettings.CommitAsync();
+                }
+            }
+        }
+    }
+
+    public class ScreenshotsSettingsViewModel
+    {
+        public bool Enabled { get; set; }
+        public string Dir { get; set; }
+        public int? KeepDays { get; set; }
+    }
+}

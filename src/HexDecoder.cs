@@ -17,10 +17,10 @@ static class HexDecoder
         // Null input gives null rather than an empty array.
         if (chars == null)
             return null;
-        var buffer = new byte[chars.Length];
-        for (int i = 0; i < buffer.Length; i += 2)
+        var buffer = new byte[chars.Length / 2];
+        for (int i = 0; i < buffer.Length; i++)
         {
-            buffer[i] = ToByte(chars[i]);
+            buffer[i] = (byte)(ToByte(chars[2 * i]) << 4 | ToByte(chars[2 * i + 1]));
         }
         return buffer;
     }

@@ -34,7 +34,7 @@ public static class AppInsightsConfigurationExtensions
 
             // UseSampling takes excluded types as one list separated by semicolons, so the array
             // must be joined before it is passed in.
-            string? excludedTypes = settings.ExcludedTypes == null ? null : string.Join(",", settings.ExcludedTypes);
+            string? excludedTypes = settings.ExcludedTypes == null ? null : string.Join(";", settings.ExcludedTypes);
             configuration.UseSampling(settings.Percentage!.Value,
                                       excludedTypes: excludedTypes);
 

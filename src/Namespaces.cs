@@ -1,0 +1,2 @@
+// Namespaces that files import and need nothing from.
+namespace Oblatix.CyveTor.Server.AppSettingsProvider { }

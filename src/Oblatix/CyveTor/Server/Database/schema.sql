@@ -1,0 +1,37 @@
+-- Applied at every start: every statement leaves existing tables and rows alone.
+CREATE TABLE IF NOT EXISTS Users (
+  UserId INTEGER PRIMARY KEY AUTOINCREMENT,
+  UserType TEXT NOT NULL,
+  UserKey TEXT NOT NULL,
+  Username TEXT,
+  DisplayName TEXT NOT NULL,
+  Password TEXT,
+  LockSecret TEXT,
+  Deleted INTEGER NOT NULL DEFAULT 0,
+  Archived INTEGER NOT NULL DEFAULT 0
+);
+
+CREATE TABLE IF NOT EXISTS Settings (
+  Scope TEXT NOT NULL,
+  ScopeId TEXT NOT NULL,
+  Key TEXT NOT NULL,
+  Value TEXT NOT NULL,
+  PRIMARY KEY (Scope, ScopeId, Key)
+);
+
+CREATE TABLE IF NOT EXISTS ServerRoles (
+  RoleId TEXT PRIMARY KEY,
+  Name TEXT NOT NULL,
+  IsDefault INTEGER NOT NULL,
+  Operations TEXT NOT NULL
+);
+
+CREATE TABLE IF NOT EXISTS ServerRoleMembers (
+  RoleId TEXT NOT NULL REFERENCES ServerRoles (RoleId),
+  UserId INTEGER NOT NULL,
+  PRIMARY KEY (RoleId, UserId)
+);
+
+INSERT OR IGNORE INTO ServerRoles (RoleId, Name, IsDefault, Operations) VALUES
+  ('Administrators', 'Administrators', 0, 'EditSettings,EditScreenshotsSettings,CreateSetup,EditTimelines,ViewUsers'),
+  ('Users', 'Users', 1, '');

@@ -1,0 +1,13 @@
+namespace Oblatix.CyveTor.Server.Licensing;
+
+using Autofac;
+
+public class LicensingModule : Module
+{
+  protected override void Load(ContainerBuilder builder)
+  {
+    builder.RegisterType<LicenseChecker>().SingleInstance();
+    builder.RegisterType<LicenseResolver>().SingleInstance();
+    builder.RegisterType<LicenseWriter>().SingleInstance();
+  }
+}

@@ -1,0 +1,23 @@
+namespace Oblatix.CyveTor.Server.Security.ServerRoles;
+
+using Oblatix.CyveTor.Server.Database;
+
+/// <summary>
+/// ServerRoles keep their operations as a comma-separated list; ServerRoleMembers link them to users.
+/// A default role holds every user.
+/// </summary>
+public class ServerRoleDatabase(SqliteDatabase database)
+{
+  public const string AdministratorsRoleId = "Administrators";
+
+  public async Task<IReadOnlySet<Operation>> GetOperationsAsync(int userId, CancellationToken cancellationToken)
+  {
+    var operations = await database.QueryAsync(
+      "SELECT Operations FROM ServerRoles WHERE IsDefault OR RoleId IN (SELECT RoleId FROM ServerRoleMembers WHERE UserId = @p0)",
+      r => r.GetString(0), cancellationToken, userId).ConfigureAwait(false);
+    return operations.SelectMany(o => o.Split(',', StringSplitOptions.RemoveEmptyEntries)).Select(Enum.Parse<Operation>).ToHashSet();
+  }
+
+  public Task AddMemberAsync(string roleId, int userId, CancellationToken cancellationToken) =>
+    database.ExecuteAsync("INSERT OR IGNORE INTO ServerRoleMembers (RoleId, UserId) VALUES (@p0, @p1)", cancellationToken, roleId, userId);
+}

@@ -1,0 +1,12 @@
+namespace Oblatix.CyveTor.Server.Ui;
+
+using Autofac;
+using Oblatix.CyveTor.Shared.Mediator;
+
+public class UiModule : Module
+{
+  protected override void Load(ContainerBuilder builder)
+  {
+    builder.RegisterType<RequestTypeCache>().SingleInstance();
+  }
+}

@@ -2,6 +2,7 @@ using Autofac;
 using Autofac.Extensions.DependencyInjection;
 using Microsoft.AspNetCore.Authentication.Cookies;
 using Microsoft.AspNetCore.Authorization;
+using Oblatix.CyveTor.Server.ActiveDirectory;
 using Oblatix.CyveTor.Server.AppInsights;
 using Oblatix.CyveTor.Server.Authentication.CyveTor;
 using Oblatix.CyveTor.Server.Database;
@@ -22,6 +23,7 @@ builder.Host.ConfigureContainer<ContainerBuilder>(container =>
     container.RegisterModule<CyveTorAuthenticationModule>();
     container.RegisterModule<LicensingModule>();
     container.RegisterModule<UiModule>();
+    container.RegisterActiveDirectory();
 });
 
 builder.Services.AddControllers().AddNewtonsoftJson();

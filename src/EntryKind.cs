@@ -1,0 +1,6 @@
+internal enum EntryKind
+{
+    CyveTor,
+    Windows,
+    OpenIdConnect,
+}

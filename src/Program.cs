@@ -4,11 +4,13 @@ using Microsoft.AspNetCore.Authentication.Cookies;
 using Microsoft.AspNetCore.Authorization;
 using Oblatix.CyveTor.Server.ActiveDirectory;
 using Oblatix.CyveTor.Server.AppInsights;
+using Oblatix.CyveTor.Server.Controllers.WebSite.Admin.Settings.MyTimelines;
 using Oblatix.CyveTor.Server.Authentication.CyveTor;
 using Oblatix.CyveTor.Server.Database;
 using Oblatix.CyveTor.Server.Licensing;
 using Oblatix.CyveTor.Server.Security;
 using Oblatix.CyveTor.Server.Security.ServerRoles;
+using Oblatix.CyveTor.Server.Timelines;
 using Oblatix.CyveTor.Server.Ui;
 using Oblatix.CyveTor.Shared;
 using Oblatix.CyveTor.Shared.AppSettings;
@@ -23,6 +25,8 @@ builder.Host.ConfigureContainer<ContainerBuilder>(container =>
     container.RegisterModule<CyveTorAuthenticationModule>();
     container.RegisterModule<LicensingModule>();
     container.RegisterModule<UiModule>();
+    container.RegisterModule<TimelinesModule>();
+    container.RegisterModule<MyTimelinesModule>();
     container.RegisterActiveDirectory();
 });
 

@@ -32,6 +32,21 @@ CREATE TABLE IF NOT EXISTS ServerRoleMembers (
   PRIMARY KEY (RoleId, UserId)
 );
 
+CREATE TABLE IF NOT EXISTS Timelines (
+  TimelineKey TEXT PRIMARY KEY,
+  OwnerId INTEGER NOT NULL,
+  SchemaName TEXT NOT NULL,
+  DisplayName TEXT,
+  UpdatedUtcTime TEXT NOT NULL
+);
+
+CREATE TABLE IF NOT EXISTS TimelineTags (
+  TimelineKey TEXT NOT NULL REFERENCES Timelines (TimelineKey),
+  StartTime TEXT NOT NULL,
+  EndTime TEXT NOT NULL,
+  Tags TEXT NOT NULL
+);
+
 INSERT OR IGNORE INTO ServerRoles (RoleId, Name, IsDefault, Operations) VALUES
   ('Administrators', 'Administrators', 0, 'EditSettings,EditScreenshotsSettings,CreateSetup,EditTimelines,ViewUsers'),
   ('Users', 'Users', 1, '');

@@ -11,6 +11,7 @@ using Oblatix.CyveTor.Server.Licensing;
 using Oblatix.CyveTor.Server.Security;
 using Oblatix.CyveTor.Server.Security.ServerRoles;
 using Oblatix.CyveTor.Server.Timelines;
+using Oblatix.CyveTor.Server.Users;
 using Oblatix.CyveTor.Server.Ui;
 using Oblatix.CyveTor.Shared;
 using Oblatix.CyveTor.Shared.AppSettings;
@@ -27,6 +28,7 @@ builder.Host.ConfigureContainer<ContainerBuilder>(container =>
     container.RegisterModule<UiModule>();
     container.RegisterModule<TimelinesModule>();
     container.RegisterModule<MyTimelinesModule>();
+    container.RegisterModule<UsersModule>();
     container.RegisterActiveDirectory();
 });
 

@@ -1,6 +1,7 @@
+using Autofac;
+
 namespace Oblatix.CyveTor.Server.Database;
 
-using Autofac;
 using Oblatix.CyveTor.Shared.AppSettings;
 
 /// <summary>

@@ -9,6 +9,11 @@ public class LicenseResolver(GlobalAppSettings globalAppSettings, LicenseChecker
   public const int TrialSeatCount = 5;
 
   /// <summary>
+  /// The license that ResolveLicense gives; its Data.Users is the seat count.
+  /// </summary>
+  public ResolvedLicense? GetLicense() => ResolveLicense();
+
+  /// <summary>
   /// Null when no license is stored or its key is not accepted; the empty license is a trial.
   /// </summary>
   public ResolvedLicense? ResolveLicense()

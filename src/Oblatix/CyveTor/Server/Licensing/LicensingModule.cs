@@ -1,6 +1,7 @@
+using Autofac;
+
 namespace Oblatix.CyveTor.Server.Licensing;
 
-using Autofac;
 
 public class LicensingModule : Module
 {

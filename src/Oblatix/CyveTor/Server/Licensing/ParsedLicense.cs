@@ -21,6 +21,12 @@ public record PersonalLicense(PersonalLicenseType LicenseType, string? FirstPart
 /// <summary>
 /// What the license-key component tells of a key.
 /// </summary>
-public record LicenseKeyInfo(bool Enabled, DateOnly? ExpiryDate, int? SeatCount, string? Holder);
+public record LicenseKeyInfo(bool Enabled, DateOnly? ExpiryDate, int? SeatCount, string? Holder)
+{
+  public int? Users => SeatCount;
+}
 
-public record ResolvedLicense(PersonalLicense PersonalLicense, LicenseKeyInfo Authorization);
+public record ResolvedLicense(PersonalLicense PersonalLicense, LicenseKeyInfo Authorization)
+{
+  public LicenseKeyInfo Data => Authorization;
+}

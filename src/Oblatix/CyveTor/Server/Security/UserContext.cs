@@ -16,6 +16,9 @@ public interface IUserContextScopeFactory
 
 public interface IUserAccessor
 {
+  /// <summary>
+  /// The user of the open user context; null without one.
+  /// </summary>
   ServerUser User { get; }
 }
 
@@ -28,7 +31,7 @@ public class UserContextScopeFactory : IUserContextScopeFactory, IUserAccessor, 
 {
   private static readonly AsyncLocal<UserContext?> Current = new();
 
-  public ServerUser User => Current.Value?.User ?? throw new InvalidOperationException("No user context is open.");
+  public ServerUser User => Current.Value?.User!;
 
   public AuthorizationToken Token => Current.Value?.Token ?? AuthorizationToken.NotSet;
 

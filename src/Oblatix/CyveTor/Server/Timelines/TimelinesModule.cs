@@ -1,6 +1,7 @@
+using Autofac;
+
 namespace Oblatix.CyveTor.Server.Timelines;
 
-using Autofac;
 using Oblatix.CyveTor.Server.ServerTagging;
 using Oblatix.CyveTor.Shared.Tagging;
 using Oblatix.CyveTor.Shared.Timelines.Locking;

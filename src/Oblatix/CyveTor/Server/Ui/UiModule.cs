@@ -1,6 +1,7 @@
+using Autofac;
+
 namespace Oblatix.CyveTor.Server.Ui;
 
-using Autofac;
 using Oblatix.CyveTor.Shared.Mediator;
 
 public class UiModule : Module

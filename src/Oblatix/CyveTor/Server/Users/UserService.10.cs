@@ -6,6 +6,11 @@ namespace Oblatix.CyveTor.Server.Users;
 
 public partial class UserService : IUserService
 {
+    /// <summary>Asynchronously records the most recent mail error for the specified user.</summary>
+    /// <param name="userId">The unique identifier of the user for whom to set the mail error message.</param>
+    /// <param name="mailError">The error message describing the most recent mail delivery failure for the user.</param>
+    /// <param name="cancellationToken">The token to monitor for cancellation requests.</param>
+    /// <returns>A task that represents the asynchronous operation.</returns>
     public async Task SetMailErrorAsync(int userId, string? mailError, CancellationToken cancellationToken)
     {
         using var profiler = Profiler.Task("UserService.SetMailErrorAsync", null);
@@ -26,6 +31,11 @@ public partial class UserService : IUserService
         await _userDatabase.SaveAsync(user, cancellationToken).ConfigureAwait(false);
     }
     
+    /// <summary>Assigns or updates the primary team of a user.</summary>
+    /// <param name="userId">The user's ID in the database.</param>
+    /// <param name="primaryTeamId">The team's ID in the database, or <c>null</c> if no primary team is to be set.</param>
+    /// <param name="cancellationToken">The token to monitor for cancellation requests.</param>
+    /// <returns>The updated user from the database, or <c>null</c> if not found.</returns>
     public async Task<ServerUser?> SetPrimaryTeamAsync(int userId, int? primaryTeamId, CancellationToken cancellationToken)
     {
         using var profiler = Profiler.Task("UserService.SetPrimaryTeamAsync", null);
@@ -66,6 +76,10 @@ public partial class UserService : IUserService
         return await _userDatabase.SaveAsync(toSave, cancellationToken).ConfigureAwait(false);
     }
     
+    /// <summary>Updates the user's name from Active Directory.</summary>
+    /// <param name="user">User to update name in database.</param>
+    /// <param name="cancellationToken">The token to monitor for cancellation requests.</param>
+    /// <returns>A task that represents the asynchronous operation.</returns>
     public async Task UpdateNameFromActiveDirectoryAsync(ServerUser user, CancellationToken cancellationToken)
     {
         using var profiler = Profiler.Task("UserService.UpdateNameFromActiveDirectory", null);

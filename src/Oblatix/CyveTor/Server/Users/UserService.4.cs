@@ -30,6 +30,9 @@ namespace Oblatix.CyveTor.Server.Users
     /// Returns null when no stored user matches the type and key; otherwise returns the saved
     /// deactivated copy, not the passed instance.
     /// </summary>
+    /// <param name="serverUser">The server user to deactivate. Cannot be null.</param>
+    /// <param name="cancellationToken">The token to monitor for cancellation requests.</param>
+    /// <returns>A task that represents the asynchronous operation.</returns>
     public async Task<ServerUser?> DeactivateAsync(ServerUser serverUser, CancellationToken cancellationToken)
     {
       var existingUser = (await _userDatabase.GetAsync(UserDatabaseQuery
@@ -51,13 +54,15 @@ namespace Oblatix.CyveTor.Server.Users
       // The deleted state is saved before references are removed, so if removal fails part way, a
       // repeat call returns early at the check above and does not retry it.
       users = await _userDatabase.SaveAsync(users.Delete(), cancellationToken).ConfigureAwait(false);
-      await RemoveAllUserReferencesAsync(users, cancellationToken).ConfigureAwait(false);
+      await ((IUserService)this).RemoveAllUserReferences(users, cancellationToken).ConfigureAwait(false);
     }
 
     /// <summary>
     /// Fetches every timeline and filters by owner here, so cost grows with the total timeline
     /// count, not just this user's timelines.
     /// </summary>
+    /// <param name="userId">The ID of the user in database.</param>
+    /// <param name="cancellationToken">The token to monitor for cancellation requests.</param>
     private async Task DeleteUserTimelinesAsync(int userId, CancellationToken cancellationToken)
     {
       var timelineKeys = (await _timelineService.GetTimelinesAsync(cancellationToken).ConfigureAwait(false)).Where(timeline => timeline.User.Id == userId);

@@ -19,6 +19,10 @@ namespace Oblatix.CyveTor.Server.Users;
 
 public partial class UserService : IUserService
 {
+    /// <summary>Prompts password resetting process for user.</summary>
+    /// <param name="cyveTorUser">User whose password will be reset.</param>
+    /// <param name="cancellationToken">The token to monitor for cancellation requests.</param>
+    /// <returns>Server user from database if password reset was done, otherwise <c>null</c>.</returns>
     public async Task<ServerUser?> ForgetPasswordAsync(CyveTorUser cyveTorUser,
         CancellationToken cancellationToken = default)
     {

@@ -79,6 +79,9 @@ namespace Oblatix.CyveTor.Server.Users
             return serverUsers.ToArray();
         }
 
+        /// <summary>Checks whether the current number of users is below the license limit asynchronously.</summary>
+        /// <param name="cancellationToken">The token to monitor for cancellation requests.</param>
+        /// <returns>A task that resolves to <c>true</c> if the user count is below the license limit; <c>false</c> if the limit is reached.</returns>
         public async Task<bool> IsUserCountBelowLicenseLimitAsync(CancellationToken cancellationToken)
         {
             var license = _licenseReader.GetLicense();

@@ -17,10 +17,12 @@ namespace Oblatix.CyveTor.Server.Users
             foreach (var deletedUser in allUsers.Where(a => a.Deleted))
             {
                 // Users are processed one at a time, awaiting each before the next.
-                await RemoveAllUserReferencesAsync(deletedUser, cancellationToken).ConfigureAwait(false);
+                await ((IUserService)this).RemoveAllUserReferences(deletedUser, cancellationToken).ConfigureAwait(false);
             }
         }
 
+        /// <summary>Removes all expired password reset entries from the database.</summary>
+        /// <param name="cancellationToken">The token to monitor for cancellation requests.</param>
         public async Task RemoveAllExpiredPasswordResetsAsync(CancellationToken cancellationToken)
         {
             using var s = Profiler.Task("UserService.RemoveAllExpiredPasswordResetsAsync");

@@ -10,6 +10,7 @@ using Oblatix.CyveTor.Shared.ProductivityAndCategories.Settings;
 using Oblatix.CyveTor.Shared.Profiling;
 using Oblatix.CyveTor.Shared.Teams;
 using Oblatix.CyveTor.Shared.Users;
+using User = Oblatix.CyveTor.Shared.Users.ServerUser;
 
 namespace Oblatix.CyveTor.Server.Users
 {
@@ -77,7 +78,7 @@ namespace Oblatix.CyveTor.Server.Users
 				await _teamDatabase.SaveAsync(team.RemoveMember(user.UserId), cancellationToken).ConfigureAwait(false);
 			}
 
-			await DeleteCustomWorkTimeSettingsAsync(user.UserId, cancellationToken).ConfigureAwait(false);
+			await DeleteCustomWorkTimeAsync(user.UserId, cancellationToken).ConfigureAwait(false);
 
 			await _screenshotsDiagnosticsService.DeleteScreenshotsForUserAsync(user.UserId.ToString(), cancellationToken).ConfigureAwait(false);
 

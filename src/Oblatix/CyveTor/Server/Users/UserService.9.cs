@@ -56,6 +56,10 @@ public partial class UserService : IUserService
 		}
 	}
 
+	/// <summary>Prompts password resetting with new password for given user.</summary>
+	/// <param name="cyveTorUser">User whose password to reset.</param>
+	/// <param name="cancellationToken">The token to monitor for cancellation requests.</param>
+	/// <returns>Server user from database if password reset was done, otherwise <c>null</c>.</returns>
 	public async Task<ServerUser?> ResetPasswordAsync(CyveTorUser cyveTorUser, CancellationToken cancellationToken)
 	{
 		using var _ = Profiler.Task();
@@ -87,6 +91,10 @@ public partial class UserService : IUserService
 		return await _userDatabase.SaveAsync(newUser, cancellationToken).ConfigureAwait(false);
 	}
 
+	/// <summary>Prompts hard password resetting with new password for given user.</summary>
+	/// <param name="cyveTorUser">User whose password to reset.</param>
+	/// <param name="cancellationToken">The token to monitor for cancellation requests.</param>
+	/// <returns>Server user from database if password reset was done, otherwise <c>null</c>.</returns>
 	public async Task<ServerUser?> ResetPasswordHardAsync(CyveTorUser cyveTorUser, CancellationToken cancellationToken)
 	{
 		using var _ = Profiler.Task();

@@ -1,7 +1,9 @@
 namespace Oblatix.CyveTor.Server.Users;
 
+using Oblatix.Autofac.Services.DataSources.SQL;
 using Oblatix.CyveTor.Server.LeaveOfAbsence;
 using Oblatix.CyveTor.Server.LeaveOfAbsence.AllowedLeaves;
+using Oblatix.CyveTor.Server.Licensing;
 using Oblatix.CyveTor.Server.Screenshots;
 using Oblatix.CyveTor.Server.Security;
 using Oblatix.CyveTor.Server.Security.ServerRoles;
@@ -58,6 +60,9 @@ public partial class UserService : IUserService
     private readonly AnnualLeaveDatabase _annualLeaveDatabase;
     private readonly AssignmentUpdaterFactory _assignmentUpdaterFactory;
     private readonly LicenseResolver _licenseReader;
+    private readonly SqlDataSource _databaseWriteDataSource;
+
+    private RoleService RoleService { get; }
 
     /// <summary>
     /// This service always reports that users are editable.
@@ -66,7 +71,7 @@ public partial class UserService : IUserService
 
     private readonly AsyncLockWithKey _getOrCreateUserLock = new(throwIfLockedTooLong: true);
 
-    public UserService(IUserDatabase userDatabase, ServerRoleDatabase serverRoleDatabase, TeamDatabase teamDatabase, LeaveService leaveService, LeaveTypeDatabase leaveTypeDatabase, IWindowsUserFinder windowsUserFinder, ITimelineService timelineService, PasswordHasher passwordHasher, ScreenshotsDiagnosticsService screenshotsDiagnosticsService, GlobalAppSettings globalAppSettings, ILogger<UserService> logger, TokenGenerator tokenGenerator, IUserContextScopeFactory userContextScopeFactory, IMultitenancySettings multitenancySettings, NotificationService notificationService, IServiceProvider serviceProvider, TagCombinationListDatabase tagCombinationListDatabase, AnnualLeaveDatabase annualLeaveDatabase, AssignmentUpdaterFactory assignmentUpdaterFactory)
+    public UserService(IUserDatabase userDatabase, ServerRoleDatabase serverRoleDatabase, TeamDatabase teamDatabase, LeaveService leaveService, LeaveTypeDatabase leaveTypeDatabase, IWindowsUserFinder windowsUserFinder, ITimelineService timelineService, PasswordHasher passwordHasher, ScreenshotsDiagnosticsService screenshotsDiagnosticsService, GlobalAppSettings globalAppSettings, ILogger<UserService> logger, TokenGenerator tokenGenerator, IUserContextScopeFactory userContextScopeFactory, IMultitenancySettings multitenancySettings, NotificationService notificationService, IServiceProvider serviceProvider, TagCombinationListDatabase tagCombinationListDatabase, AnnualLeaveDatabase annualLeaveDatabase, AssignmentUpdaterFactory assignmentUpdaterFactory, SqlDataSource databaseWriteDataSource)
     {
         _userDatabase = userDatabase;
         _serverRoleDatabase = serverRoleDatabase;
@@ -89,37 +94,8 @@ public partial class UserService : IUserService
         // The license resolver is taken from the service provider at construction, so it must be
         // registered before this service is resolved.
         _licenseReader = serviceProvider.GetRequiredService<LicenseResolver>();
-    }
-
-    /// <summary>
-    /// Dependent data is removed first and the user row last, so no step runs against a user record
-    /// that is already gone. If a step throws, the later steps are skipped and the user row stays.
-    /// </summary>
-    public async Task DeleteAsync(int userId, CancellationToken cancellationToken)
-    {
-        await _screenshotsDiagnosticsService.RemovePendingScreenshotsForUserAsync(userId, cancellationToken);
-
-        await _leaveService.DeleteLeavePlansAndRequestsForUserAsync(userId, cancellationToken);
-
-        await _tagCombinationListDatabase.RemoveTagCombinationListsForUserAsync(userId, cancellationToken);
-
-        await _annualLeaveDatabase.RemoveAsync(forUserId: userId, cancellationToken);
-
-        await _timelineService.DeleteTimelinesForUserAsync(userId, cancellationToken);
-
-        await _userDatabase.DeleteUserAddInsDataAsync(forUserId: userId, cancellationToken);
-
-        await _userDatabase.DeleteAsync(id: userId, cancellationToken);
-    }
-
-    public async Task RemoveAllDeletedUserReferencesAsync(CancellationToken cancellationToken)
-    {
-        await _leaveService.RemoveAllDeletedUserReferencesAsync(cancellationToken);
-
-        await _tagCombinationListDatabase.RemoveTagCombinationListsForAllDeletedUsersAsync(cancellationToken);
-
-        var assignmentUpdater = _assignmentUpdaterFactory();
-        await assignmentUpdater.RemoveDeletedUsersAsync(cancellationToken);
+        RoleService = serviceProvider.GetRequiredService<RoleService>();
+        _databaseWriteDataSource = databaseWriteDataSource;
     }
 
     [SupportedOSPlatform("windows")]
@@ -292,59 +268,17 @@ public partial class UserService : IUserService
         }
     }
 
-    public async Task<ServerUser[]> GetOrCreateUsersAsync(IEnumerable<IUserSource> userSources, CancellationToken cancellationToken)
+    private void SoftDeleteUser(ServerUser user, string reason)
     {
-        var result = new List<ServerUser>();
-        // Sources are processed one at a time, and the result keeps their order, one user per
-        // source. Repeated sources yield the same stored user, not a second account.
-        foreach (var userSource in userSources)
-        {
-            result.Add((await GetOrCreateUserAsync(userSource, cancellationToken)).User);
-        }
-
-        return result.ToArray();
+        user.Deleted = true;
+        _logger.LogInformation("User {Name} marked as deleted: {Reason}", user.ToDiagnosticsString(), reason);
     }
 
-    public async Task<GetOrCreateUserResult> GetOrCreateUserAsync(IUserSource userSource, CancellationToken cancellationToken)
-    {
-        // This returns null whenever the source has no identity provider connection or no email.
-        // Such sources always go down the creation path.
-        var user = await GetAsync(userSource, cancellationToken);
-
-        var isNew = false;
-
-        if (user == null)
-        {
-            // Lock to prevent creation of 2 accounts for a single user
-            user = await _getOrCreateUserLock.ExecuteAsync(userSource.Email!, async () =>
-            {
-                // try again after lock
-                var user = await GetAsync(userSource, cancellationToken);
-
-                if (user == null) // still missing
-                {
-                    user = await CreateUserAsync(userSource, cancellationToken);
-                    // isNew is set only on this path, so a caller that found the account after the
-                    // lock gets false.
-                    isNew = true;
-                }
-                return user;
-            });
-        }
-
-        return new GetOrCreateUserResult(user, isNew);
-    }
-
-    public async Task<ServerUser?> GetAsync(IUserSource userSource, CancellationToken cancellationToken)
-    {
-        ServerUser? user = null;
-        if (userSource.HasIdentityProviderConnection && userSource.Email != null)
-        {
-            user = await _userDatabase.GetByEmailAsync(userSource.Email, cancellationToken);
-        }
-
-        return user;
-    }
+    /// <summary>
+    /// A password can be reset only where the server keeps it, under CyveTor authentication.
+    /// </summary>
+    private Task<bool> IsUserAbleToResetPasswordOtherwiseAsync(CancellationToken cancellationToken) =>
+        Task.FromResult(_globalAppSettings.GetSnapshot().AuthenticationType() == "CyveTor");
 
     public async Task<ServerUser> CreateUserAsync(IUserSource cyveTorUser, CancellationToken cancellationToken)
     {
@@ -358,53 +292,5 @@ public partial class UserService : IUserService
         }
 
         return user;
-    }
-
-    public async Task<ServerUser> UnlockUserAsync(IUserSource user, CancellationToken cancellationToken)
-    {
-        var serverUser = new ServerUser();
-        var result = await _windowsUserFinder.GetUserSource(user.Email!);
-        serverUser.FirstName = result.FirstName;
-        serverUser.LastName = result.LastName;
-        serverUser.Email = result.Email;
-        serverUser.IdentityProviderType = result.HasIdentityProviderConnection ? ServerUserIdentityProviderType.ActiveDirectory : ServerUserIdentityProviderType.CyveTorLocal;
-        
-        // The account SID from the directory result is required here. A missing SID is not checked
-        // before this call.
-        var distinguishedName = _windowsUserFinder.GetDistinguishedName(result.WindowsAccountSid!);
-        serverUser.WindowsDistinguishedName = distinguishedName;
-
-        var ouPath = distinguishedName.GetOrganizationalUnitFromDistinguishedName();
-        _logger.LogInformation("When user is unlocked, the OU is {Ou} for user {SamAccountName} ", ouPath, result.Email);
-        // Without an organizational unit the method throws before anything is written, so no
-        // account is unlocked without an OU.
-        if (ouPath != null)
-        {
-            serverUser.ActiveDirectoryOrganizationalUnitName = ouPath;
-        }
-        else
-        {
-            throw new Exception();
-        }
-
-        // The unlock writes the new record built from directory data only. Fields of the stored
-        // user that are not set above are not carried over.
-        await _userDatabase.UnlockAsync(serverUser, UserPasswordIsReversedHashed.Always, cancellationToken);
-
-        return serverUser;
-    }
-
-    public async Task<ServerUser> LockUserAsync(IUserSource user, CancellationToken cancellationToken)
-    {
-        // The record sent to LockAsync carries only the email, the provider type and an empty
-        // distinguished name. The provider type comes from the license, not from the stored user.
-        var serverUser = new ServerUser();
-        serverUser.Email = user.Email;
-        serverUser.IdentityProviderType = _licenseReader.HasActiveDirectoryAuth ? ServerUserIdentityProviderType.ActiveDirectory : ServerUserIdentityProviderType.CyveTorLocal;
-        serverUser.WindowsDistinguishedName = string.Empty;
-
-        await _userDatabase.LockAsync(serverUser, cancellationToken);
-
-        return serverUser;
     }
 }

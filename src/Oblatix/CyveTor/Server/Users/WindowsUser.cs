@@ -18,6 +18,17 @@ public class WindowsUser : IUserSource
 
   public string Username { get; }
 
+  /// <summary>
+  /// The account name without its domain.
+  /// </summary>
+  public string Name => Username[(Username.IndexOf('\\') + 1)..];
+
+  public string ObjectIdentifier => UserKey;
+
+  public string? GivenName { get; init; }
+
+  public string? Surname { get; init; }
+
   public WindowsUser(string securityId, string username, Func<string, CancellationToken, Task<string?>>? getDisplayNameBySidAsync = null)
   {
     // The key is the security identifier string; the account name is kept apart in Username.
@@ -25,6 +36,12 @@ public class WindowsUser : IUserSource
     Username = username;
     _getDisplayNameBySidAsync = getDisplayNameBySidAsync;
   }
+
+  /// <summary>
+  /// The display name comes from the lookup the user was given, within the timeout.
+  /// </summary>
+  public async Task<UserDetails> GetUserDetailsAsync(TimeSpan timeout, CancellationToken cancellationToken) =>
+    new(_getDisplayNameBySidAsync == null ? null : await _getDisplayNameBySidAsync(UserKey, cancellationToken).WaitAsync(timeout, cancellationToken).ConfigureAwait(false));
 
   public static WindowsUser Create(System.Security.Principal.WindowsIdentity windowsIdentity, Func<string, CancellationToken, Task<string?>>? getDisplayNameBySidAsync = null)
   {

@@ -99,11 +99,35 @@ public class WindowsUserFinder : IWindowsUserFinder
     {
       var ntAccount = identityReference.Translate(typeof(NTAccount));
       // GetDisplayNameAsync is handed over so the user can resolve its display name later.
-      return new WindowsUser(identityReference.ToString(), ntAccount.Value, GetDisplayNameAsync);
+      var (givenName, surname) = GetNames(identityReference.ToString());
+      return new WindowsUser(identityReference.ToString(), ntAccount.Value, GetDisplayNameAsync) { GivenName = givenName, Surname = surname };
     }
     catch (IdentityNotMappedException)
     {
       return null;
     }
+  }
+
+  /// <summary>
+  /// The given name and surname of the first local or domain account with the identifier.
+  /// </summary>
+  [SupportedOSPlatform("windows")]
+  private static (string? GivenName, string? Surname) GetNames(string securityIdentifier)
+  {
+    foreach (var contextType in new[] { ContextType.Machine, ContextType.Domain })
+    {
+      try
+      {
+        using var context = new PrincipalContext(contextType);
+        if (UserPrincipal.FindByIdentity(context, securityIdentifier) is { } principal)
+          return (principal.GivenName, principal.Surname);
+      }
+      catch (Exception ex)
+      {
+        ApplicationLog.WriteError(ex);
+      }
+    }
+
+    return (null, null);
   }
 }

@@ -23,4 +23,6 @@ public record UserDatabaseQuery
   public UserDatabaseQuery WithUserTypeAndKey(string userType, string userKey) => this with { UserType = userType, UserKey = userKey };
 
   public UserDatabaseQuery WithUserIds(params int[] userIds) => this with { UserIds = userIds };
+
+  public UserDatabaseQuery WithUserId(int userId) => WithUserIds(userId);
 }

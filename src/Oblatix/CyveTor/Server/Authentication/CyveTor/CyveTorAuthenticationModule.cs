@@ -1,6 +1,7 @@
+using Autofac;
+
 namespace Oblatix.CyveTor.Server.Authentication.CyveTor;
 
-using Autofac;
 using Oblatix.CyveTor.Server.Database;
 using Oblatix.CyveTor.Server.Security;
 using Oblatix.CyveTor.Server.Security.ServerRoles;

@@ -20,4 +20,10 @@ public class ServerRoleDatabase(SqliteDatabase database)
 
   public Task AddMemberAsync(string roleId, int userId, CancellationToken cancellationToken) =>
     database.ExecuteAsync("INSERT OR IGNORE INTO ServerRoleMembers (RoleId, UserId) VALUES (@p0, @p1)", cancellationToken, roleId, userId);
+
+  public async Task<bool> IsMemberAsync(string roleId, int userId, CancellationToken cancellationToken) =>
+    (await database.QueryAsync("SELECT 1 FROM ServerRoleMembers WHERE RoleId = @p0 AND UserId = @p1", r => r.GetInt32(0), cancellationToken, roleId, userId).ConfigureAwait(false)).Length != 0;
+
+  public Task RemoveUserFromAllServerRolesAsync(int userId, CancellationToken cancellationToken) =>
+    database.ExecuteAsync("DELETE FROM ServerRoleMembers WHERE UserId = @p0", cancellationToken, userId);
 }

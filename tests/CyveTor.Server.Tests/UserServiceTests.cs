@@ -133,10 +133,10 @@ public class UserServiceTests : IDisposable
       INSERT INTO ServerRoleMembers VALUES ('Administrators', @p0);
       INSERT INTO Teams (TeamId, Name) VALUES (1, 'team');
       INSERT INTO TeamMembers VALUES (1, @p0, 1), (1, @p1, 0);
-      INSERT INTO Leaves (UserId, LeaveTypeId, StartTime, EndTime) VALUES (@p0, 1, '2026-12-01', '2026-12-02');
-      INSERT INTO AnnualLeaves (EmployeeId, Year, Days) VALUES (@p0, 2026, 20);
-      INSERT INTO Notifications (UserId, Message, CreatedUtcTime) VALUES (@p0, 'hi', '2026-12-01');
-      INSERT INTO Assignments (UserId, Name) VALUES (@p0, 'a'), (@p1, 'b');
+      INSERT INTO Leaves (UserId) VALUES (@p0);
+      INSERT INTO AnnualLeaves (EmployeeId) VALUES (@p0);
+      INSERT INTO Notifications (UserId) VALUES (@p0);
+      INSERT INTO Assignments (UserId) VALUES (@p0), (@p1);
       INSERT INTO Settings VALUES ('User', @p0, 'Theme', '"dark"');
       """, default, user.UserId, other.UserId);
     await _server.SetAsync("WorkTimeCustomWorkTime", new[] { new CustomWorkTime(user.UserId, TimeSpan.FromHours(6)), new CustomWorkTime(other.UserId, TimeSpan.FromHours(7)) });

@@ -1,3 +1,3 @@
 namespace Oblatix.CyveTor.Server.LeaveOfAbsence.AllowedLeaves;
 
-public record AnnualLeave(int Id, int EmployeeId, int Year, double Days);
+public record AnnualLeave(int Id, int EmployeeId);

@@ -6,8 +6,8 @@ public class AnnualLeaveDatabase(SqliteDatabase database)
 {
   public Task<AnnualLeave[]> GetAllAsync(CancellationToken cancellationToken) =>
     database.QueryAsync(
-      "SELECT Id, EmployeeId, Year, Days FROM AnnualLeaves ORDER BY Id",
-      r => new AnnualLeave(r.GetInt32(0), r.GetInt32(1), r.GetInt32(2), r.GetDouble(3)), cancellationToken);
+      "SELECT Id, EmployeeId FROM AnnualLeaves ORDER BY Id",
+      r => new AnnualLeave(r.GetInt32(0), r.GetInt32(1)), cancellationToken);
 
   public Task DeleteAsync(int id, CancellationToken cancellationToken) =>
     database.ExecuteAsync("DELETE FROM AnnualLeaves WHERE Id = @p0", cancellationToken, id);

@@ -3,14 +3,14 @@ namespace Oblatix.CyveTor.Shared.Users.Permissions;
 using Newtonsoft.Json;
 using Oblatix.CyveTor.Server.Database;
 
-public record AssignmentEntry(int AssignmentId, int UserId, string Name);
+public record AssignmentEntry(int AssignmentId, int UserId);
 
 public class AssignmentUpdaterFactory(SqliteDatabase database)
 {
   public async Task<AssignmentUpdater> CreateAsync(CancellationToken cancellationToken) =>
     new(database, await database.QueryAsync(
-      "SELECT AssignmentId, UserId, Name FROM Assignments ORDER BY AssignmentId",
-      r => new AssignmentEntry(r.GetInt32(0), r.GetInt32(1), r.GetString(2)), cancellationToken).ConfigureAwait(false));
+      "SELECT AssignmentId, UserId FROM Assignments ORDER BY AssignmentId",
+      r => new AssignmentEntry(r.GetInt32(0), r.GetInt32(1)), cancellationToken).ConfigureAwait(false));
 }
 
 /// <summary>

@@ -23,7 +23,5 @@ internal static class CryptoHelper
     {
         if (includePrivateParameters)
             writer.WriteElementString("PrivateKey", provider.ToXmlString(true));
-        else
-            writer.WriteElementString(elementName, provider.ToXmlString(false));
     }
 }

@@ -19,10 +19,17 @@ public class ConnectionInfoTests
   [Fact]
   public void PublicExportHasNoUserNameOrPrivateKey()
   {
-    var xml = Make().ToXml(false);
+    var a = Make();
+    var xml = a.ToXml(false);
     Assert.DoesNotContain("bob@x", xml);
     Assert.DoesNotContain("PrivateKey", xml);
     Assert.DoesNotContain("&lt;D&gt;", xml);
+    var b = new ExportSettings();
+    b.FromXml(xml);
+    Assert.Equal((a.Name, a.Level, a.Kind), (b.Name, b.Level, b.Kind));
+    Assert.Equal(a.Secret, b.Secret);
+    Assert.Equal(a.Token, b.Token);
+    Assert.Null(b.Title);
   }
 
   [Fact]

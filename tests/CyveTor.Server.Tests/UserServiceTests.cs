@@ -235,5 +235,11 @@ public class UserServiceTests : IDisposable
       Assert.Equal(ServerUserOperation.GetAllOperations(), asAdministrator[other.UserId]);
       Assert.Equal(ServerUserOperation.GetPermissionsForDeactivatedUsers(false), asAdministrator[deactivated.UserId]);
     }
+    using (_server.Get<IUserContextScopeFactory>().Create(new UserContext(current, AuthorizationToken.NotSet, SettingsScopes.User(current.UserId))))
+    {
+      var asUser = await _server.Get<IUserService>().GetAllowedOperationsAsync([admin, other, current], current.UserId);
+      Assert.Equal(ServerUserOperation.GetAppropriatedOperations(false), asUser[admin.UserId]);
+      Assert.Equal(ServerUserOperation.GetAppropriatedOperations(false), asUser[other.UserId]);
+    }
   }
 }

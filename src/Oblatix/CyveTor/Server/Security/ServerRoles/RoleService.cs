@@ -5,21 +5,14 @@ using Oblatix.CyveTor.Shared.Users;
 /// <summary>
 /// Membership of the system roles.
 /// </summary>
-public class RoleService(ServerRoleDatabase serverRoleDatabase, IUserDatabase userDatabase, IUserAccessor userAccessor)
+public class RoleService(ServerRoleDatabase serverRoleDatabase, IUserAccessor userAccessor)
 {
   /// <summary>
-  /// Whether a user of that username is a member of the role.
+  /// Whether the user of the open user context has that username and is a member of the role.
   /// </summary>
-  public async Task<bool> IsCurrentUserInSpecificRoleAsync(string? username, SystemRole role, CancellationToken cancellationToken)
-  {
-    foreach (var user in (await userDatabase.GetAllUsersAsync(cancellationToken).ConfigureAwait(false)).Where(u => string.Equals(u.Username, username, StringComparison.OrdinalIgnoreCase)))
-    {
-      if (await serverRoleDatabase.IsMemberAsync(RoleId(role), user.UserId, cancellationToken).ConfigureAwait(false))
-        return true;
-    }
-
-    return false;
-  }
+  public async Task<bool> IsCurrentUserInSpecificRoleAsync(string? username, SystemRole role, CancellationToken cancellationToken) =>
+    userAccessor.User is { } user && string.Equals(user.Username, username, StringComparison.OrdinalIgnoreCase)
+      && await serverRoleDatabase.IsMemberAsync(RoleId(role), user.UserId, cancellationToken).ConfigureAwait(false);
 
   /// <summary>
   /// Whether the user of the open user context is a member of the role.

@@ -97,8 +97,10 @@ public class SettingsControllerTests
     async Task<string> CheckAsync(string username) => await client.GetStringAsync("ui-api/setup/checkUser?clientPassword=p&updateClientPassword=true&clientUsername=" + Uri.EscapeDataString(username));
 
     Assert.Equal("\"IsValid\"", await CheckAsync("Admin"));
-    Assert.Equal("\"NotExists\"", await CheckAsync("locked"));
-    Assert.Equal("\"Invalid\"", await CheckAsync("nobody"));
+    Assert.Equal("\"Invalid\"", await CheckAsync("locked"));
+    Assert.Equal("\"NotExists\"", await CheckAsync("nobody"));
+    await server.AddUserAsync("user");
+    Assert.Equal(HttpStatusCode.Forbidden, (await (await server.SignInAsync("user", "user-secret")).GetAsync("ui-api/setup/checkUser?clientPassword=user-secret&updateClientPassword=true&clientUsername=user")).StatusCode);
 
     await server.SetAsync("AuthenticationType", "Windows");
     Assert.Equal("\"Invalid\"", await CheckAsync("admin"));

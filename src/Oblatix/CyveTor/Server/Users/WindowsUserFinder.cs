@@ -79,7 +79,7 @@ public class WindowsUserFinder : IWindowsUserFinder
       using var context = new PrincipalContext(contextType);
       // Each context is disposed after one lookup; a failure here is logged and returns null so
       // the next context is still tried.
-      var sidU = UserPrincipal.FindByIdentity(context, securityIdentifier);
+      using var sidU = UserPrincipal.FindByIdentity(context, securityIdentifier);
 
       if (sidU != null)
         return sidU.DisplayName;
@@ -119,7 +119,8 @@ public class WindowsUserFinder : IWindowsUserFinder
       try
       {
         using var context = new PrincipalContext(contextType);
-        if (UserPrincipal.FindByIdentity(context, securityIdentifier) is { } principal)
+        using var principal = UserPrincipal.FindByIdentity(context, securityIdentifier);
+        if (principal != null)
           return (principal.GivenName, principal.Surname);
       }
       catch (Exception ex)

@@ -43,7 +43,7 @@ namespace Oblatix.CyveTor.Server.Controllers.WebSite.Admin.Settings.MyTimelines
         {
             _authorizationTokenAccessor.Token.AssertAuthorized(Operation.EditTimelines);
 
-            var sourceTimeline = await _timelineService.GetTimelineAsync(sourceTimelineKey, CancellationToken.None).ConfigureAwait(false);
+            var sourceTimeline = await _timelineService.GetTimelineAsync(sourceTimelineKey, cancellationToken).ConfigureAwait(false);
             if (sourceTimeline == null)
                 throw new NotFoundException($"Timeline {sourceTimelineKey} not found!");
 

@@ -86,6 +86,8 @@ namespace Oblatix.CyveTor.Server.Controllers.WebSite.Admin.Settings.Setup
             bool updateClientPassword,
             CancellationToken cancellationToken)
         {
+            _authorizationTokenAccessor.Token.AssertAuthorized(Operation.CreateSetup);
+
             try
             {
                 if (string.IsNullOrEmpty(clientUsername))
@@ -102,12 +104,12 @@ namespace Oblatix.CyveTor.Server.Controllers.WebSite.Admin.Settings.Setup
                         cancellationToken);
 
                     if (dbUsers.Length == 0)
-                        return ClientValidStatus.Invalid;
+                        return ClientValidStatus.NotExists;
 
                     var dbUser = dbUsers.SingleOrDefault(a => a.LockSecret == null);
 
                     return dbUser == null
-                        ? ClientValidStatus.NotExists
+                        ? ClientValidStatus.Invalid
                         : ClientValidStatus.IsValid;
                 }
 

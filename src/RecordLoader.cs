@@ -2,10 +2,10 @@ using System.Security.Cryptography;
 
 internal static class RecordLoader
 {
-    internal static void won(ExportSettings settings)
+    internal static void LoadPublicKey(ExportSettings settings)
     {
         RSAParameters parameters = settings.SigningProvider.ExportParameters(false);
-        settings.Secret = parameters.Modulus!;
-        settings.Token = parameters.Exponent!;
+        settings.Modulus = parameters.Modulus!;
+        settings.Exponent = parameters.Exponent!;
     }
 }

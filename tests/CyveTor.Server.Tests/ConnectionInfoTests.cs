@@ -2,7 +2,7 @@ namespace CyveTor.Server.Tests;
 
 public class ConnectionInfoTests
 {
-  static ExportSettings Make() => new() { Name = "srv", Title = "bob@x", Level = 8443, IsEnabled = true, IsVisible = false, Kind = EntryKind.Windows };
+  static ExportSettings Make() => new() { ServerAddress = "srv", UserName = "bob@x", ServerPort = 8443, EnforceValidation = true, UseEncryptedCommunication = false, AuthenticationType = EntryKind.Windows };
 
   [Fact]
   public void PrivateExportReadsBack()
@@ -10,10 +10,10 @@ public class ConnectionInfoTests
     var a = Make();
     var b = new ExportSettings();
     b.FromXml(a.ToXml(true));
-    Assert.Equal((a.Name, a.Title, a.Level, a.IsEnabled, a.IsVisible, a.Kind), (b.Name, b.Title, b.Level, b.IsEnabled, b.IsVisible, b.Kind));
+    Assert.Equal((a.ServerAddress, a.UserName, a.ServerPort, a.EnforceValidation, a.UseEncryptedCommunication, a.AuthenticationType), (b.ServerAddress, b.UserName, b.ServerPort, b.EnforceValidation, b.UseEncryptedCommunication, b.AuthenticationType));
     Assert.Equal(a.SigningProvider.ToXmlString(true), b.SigningProvider.ToXmlString(true));
-    Assert.Equal(a.Secret, b.Secret);
-    Assert.Equal(a.Token, b.Token);
+    Assert.Equal(a.Modulus, b.Modulus);
+    Assert.Equal(a.Exponent, b.Exponent);
   }
 
   [Fact]
@@ -26,10 +26,10 @@ public class ConnectionInfoTests
     Assert.DoesNotContain("&lt;D&gt;", xml);
     var b = new ExportSettings();
     b.FromXml(xml);
-    Assert.Equal((a.Name, a.Level, a.Kind), (b.Name, b.Level, b.Kind));
-    Assert.Equal(a.Secret, b.Secret);
-    Assert.Equal(a.Token, b.Token);
-    Assert.Null(b.Title);
+    Assert.Equal((a.ServerAddress, a.ServerPort, a.AuthenticationType), (b.ServerAddress, b.ServerPort, b.AuthenticationType));
+    Assert.Equal(a.Modulus, b.Modulus);
+    Assert.Equal(a.Exponent, b.Exponent);
+    Assert.Null(b.UserName);
   }
 
   [Fact]
@@ -37,18 +37,18 @@ public class ConnectionInfoTests
     Assert.Throws<InvalidOperationException>(() => new ExportSettings().FromXml("<ConnectionInfo><Foo>1</Foo></ConnectionInfo>"));
 
   [Fact]
-  public void TitleAndLevelRebuildSecretAndToken()
+  public void UserNameAndServerPortRebuildModulusAndExponent()
   {
     var s = new ExportSettings();
-    var old = s.Secret;
-    s.Title = "x";
-    Assert.NotEqual(old, s.Secret);
-    s.Secret = s.Token = [];
-    s.Level = 1;
+    var old = s.Modulus;
+    s.UserName = "x";
+    Assert.NotEqual(old, s.Modulus);
+    s.Modulus = s.Exponent = [];
+    s.ServerPort = 1;
     var p = s.SigningProvider.ExportParameters(false);
-    Assert.Equal(p.Modulus, s.Secret);
-    Assert.Equal(p.Exponent, s.Token);
-    Assert.Throws<ArgumentOutOfRangeException>(() => s.Level = -1);
-    Assert.Throws<ArgumentOutOfRangeException>(() => s.Level = 65536);
+    Assert.Equal(p.Modulus, s.Modulus);
+    Assert.Equal(p.Exponent, s.Exponent);
+    Assert.Throws<ArgumentOutOfRangeException>(() => s.ServerPort = -1);
+    Assert.Throws<ArgumentOutOfRangeException>(() => s.ServerPort = 65536);
   }
 }

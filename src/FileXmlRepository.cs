@@ -28,13 +28,11 @@ internal class FileXmlRepository(IGlobalAppSettingsSnapshot globalAppSettings, I
 
         // Every top-level entry is read regardless of extension, and unreadable ones are dropped
         // after ReadElement removes them.
-        var allElements = repoPath.EnumerateFileSystemInfos("*", SearchOption.TopDirectoryOnly)
-                                  .Select(GetXmlElement)
-                                  .Where(e => e != null)
-                                  .Cast<XElement>()
-                                  .ToArray();
-
-        return allElements;
+        return repoPath.EnumerateFileSystemInfos("*", SearchOption.TopDirectoryOnly)
+                       .Select(GetXmlElement)
+                       .Where(e => e != null)
+                       .Cast<XElement>()
+                       .ToArray();
     }
 
     public void StoreElement(XElement element, string friendlyName)

@@ -27,8 +27,8 @@ internal static class XmlAesCodec
         // The IV is fixed, so equal elements produce equal ciphertext.
         using var algo        = Aes.Create();
         using var transform   = algo.CreateEncryptor(_key(), _iv());
-        using var decryptedMs = new MemoryStream();
-        using var cs          = new CryptoStream(decryptedMs, transform, CryptoStreamMode.Write);
+        using var encryptedMs = new MemoryStream();
+        using var cs          = new CryptoStream(encryptedMs, transform, CryptoStreamMode.Write);
 
         xElement.Save(cs);
 
@@ -36,9 +36,9 @@ internal static class XmlAesCodec
         // decrypted.
         cs.FlushFinalBlock();
 
-        decryptedMs.Position = 0;
+        encryptedMs.Position = 0;
 
-        return decryptedMs.ToArray();
+        return encryptedMs.ToArray();
     }
 
     public static XElement DecryptElement(byte[] bytes)
@@ -51,17 +51,15 @@ internal static class XmlAesCodec
         using var algo      = Aes.Create();
         using var transform = algo.CreateDecryptor(_key(), _iv());
 
-        using var encryptedMs = new MemoryStream();
+        using var decryptedMs = new MemoryStream();
         // Decrypts by writing through the CryptoStream into a plain buffer, then parses from the
         // start of that buffer.
-        using var cs          = new CryptoStream(encryptedMs, transform, CryptoStreamMode.Write);
+        using var cs          = new CryptoStream(decryptedMs, transform, CryptoStreamMode.Write);
 
         cs.Write(bytes);
         cs.FlushFinalBlock();
-        encryptedMs.Position = 0;
+        decryptedMs.Position = 0;
 
-        XElement result = XElement.Load(encryptedMs);
-
-        return result;
+        return XElement.Load(decryptedMs);
     }
 }

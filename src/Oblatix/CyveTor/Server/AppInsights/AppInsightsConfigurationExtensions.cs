@@ -22,28 +22,28 @@ public static class AppInsightsConfigurationExtensions
         var settings = app.ApplicationServices.GetService<IOptions<AppInsightsSamplingSettings>>()!.Value;
         if (settings.Percentage is >= 0 and <= 100)
         {
-            TelemetryProcessorChainBuilder configuration = app.ApplicationServices.GetService<TelemetryConfiguration>()!
-                                                              .DefaultTelemetrySink.TelemetryProcessorChainBuilder;
+            TelemetryProcessorChainBuilder chainBuilder = app.ApplicationServices.GetService<TelemetryConfiguration>()!
+                                                             .DefaultTelemetrySink.TelemetryProcessorChainBuilder;
 
             if (settings.ExcludedCategories != null || settings.ExcludedMinSeverityLevel != null)
             {
                 // Added before sampling so it can set SamplingPercentage to 100 on kept items
                 // before the sampler sees them.
-                configuration.Use(a => new ExtendedSamplingTelemetryProcessor(a, settings.ExcludedCategories, settings.ExcludedMinSeverityLevel));
+                chainBuilder.Use(a => new ExtendedSamplingTelemetryProcessor(a, settings.ExcludedCategories, settings.ExcludedMinSeverityLevel));
             }
 
             // UseSampling takes excluded types as one list separated by semicolons, so the array
             // must be joined before it is passed in.
             string? excludedTypes = settings.ExcludedTypes == null ? null : string.Join(";", settings.ExcludedTypes);
-            configuration.UseSampling(settings.Percentage!.Value,
-                                      excludedTypes: excludedTypes);
+            chainBuilder.UseSampling(settings.Percentage!.Value,
+                                     excludedTypes: excludedTypes);
 
             // Build applies the chain; processors added after this call take no effect.
-            configuration.Build();
+            chainBuilder.Build();
 
             var logger = app.ApplicationServices.GetService<ILoggerFactory>()!
                             .CreateLogger(typeof(AppInsightsConfigurationExtensions).FullName!);
-            logger.LogInformation("Sampling enabled: " + settings.ToJson(Formatting.None, (JsonSerializerSettings?)null));
+            logger.LogInformation("Sampling enabled: " + settings.ToJson(Formatting.None, null));
         }
 
         return app;

@@ -14,13 +14,11 @@ public partial class UserService : IUserService
         ServerUserOperation serverUserOperation, CancellationToken cancellationToken = default)
     {
         var authenticationType = _globalAppSettings.GetSnapshot().AuthenticationType();
-        // The result is passed on as the licence flag, so the builder receives true when the user
-        // count is below the licence limit.
-        var anotherUserAlreadyUsingLicense = await IsUserCountBelowLicenseLimitAsync(cancellationToken)
+        var isUserCountBelowLicenseLimit = await IsUserCountBelowLicenseLimitAsync(cancellationToken)
             .ConfigureAwait(false);
 
         var usersOperationBuilder = new UsersAllowedOperationsBuilder(
-            new UserAllowedOperationsBuilder(authenticationType, currentUserId, anotherUserAlreadyUsingLicense));
+            new UserAllowedOperationsBuilder(authenticationType, currentUserId, isUserCountBelowLicenseLimit));
         return usersOperationBuilder.GetAllowedOperations(user).Contains(serverUserOperation);
     }
 }

@@ -49,12 +49,12 @@ namespace Oblatix.CyveTor.Server.Users
     public async Task DeleteAsync(int userId, CancellationToken cancellationToken)
     {
       using var _ = Profiler.Task("UserService.Delete");
-      var users = (await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserIds(new []{userId}), cancellationToken).ConfigureAwait(false)).SingleOrDefault();
-      if (users == null || users.Deleted) return;
+      var user = (await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserIds(new []{userId}), cancellationToken).ConfigureAwait(false)).SingleOrDefault();
+      if (user == null || user.Deleted) return;
       // The deleted state is saved before references are removed, so if removal fails part way, a
       // repeat call returns early at the check above and does not retry it.
-      users = await _userDatabase.SaveAsync(users.Delete(), cancellationToken).ConfigureAwait(false);
-      await ((IUserService)this).RemoveAllUserReferences(users, cancellationToken).ConfigureAwait(false);
+      user = await _userDatabase.SaveAsync(user.Delete(), cancellationToken).ConfigureAwait(false);
+      await ((IUserService)this).RemoveAllUserReferences(user, cancellationToken).ConfigureAwait(false);
     }
 
     /// <summary>
@@ -65,10 +65,10 @@ namespace Oblatix.CyveTor.Server.Users
     /// <param name="cancellationToken">The token to monitor for cancellation requests.</param>
     private async Task DeleteUserTimelinesAsync(int userId, CancellationToken cancellationToken)
     {
-      var timelineKeys = (await _timelineService.GetTimelinesAsync(cancellationToken).ConfigureAwait(false)).Where(timeline => timeline.User.Id == userId);
-      foreach (var timelineKey in timelineKeys)
+      var timelines = (await _timelineService.GetTimelinesAsync(cancellationToken).ConfigureAwait(false)).Where(timeline => timeline.User.Id == userId);
+      foreach (var timeline in timelines)
       {
-        await _timelineService.DeleteTimelineAsync(timelineKey.TimelineKey, "DeleteUser", null, cancellationToken).ConfigureAwait(false);
+        await _timelineService.DeleteTimelineAsync(timeline.TimelineKey, "DeleteUser", null, cancellationToken).ConfigureAwait(false);
       }
     }
 
@@ -79,30 +79,28 @@ namespace Oblatix.CyveTor.Server.Users
       // otherwise the global-scope updater is used. Both branches remove the same entries.
       if (globalSettings.AuthenticationType() == "OpenIdConnect" && globalSettings.MultitenancyEnabled())
       {
-        var globalUpdater = await _globalAppSettings.GetUpdaterAsync();
-        using var _ = globalUpdater;
+        using var globalUpdater = await _globalAppSettings.GetUpdaterAsync();
         var customWorkTimes = globalUpdater.GetWorkTimeCustomWorkTime();
-        // These are the entries to remove, not the remaining settings. They are copied to an array
-        // so RemoveRange does not modify the list while it is being enumerated.
-        var newSettings = customWorkTimes.Where(settings => settings.UserId == userId).ToArray();
+        // The entries to remove are copied to an array so RemoveRange does not modify the list while
+        // it is being enumerated.
+        var settingsToRemove = customWorkTimes.Where(settings => settings.UserId == userId).ToArray();
         // Commits only when something was removed, so a user with no custom work time leaves
         // settings untouched.
-        if (newSettings.Any())
+        if (settingsToRemove.Any())
         {
-          customWorkTimes.RemoveRange(newSettings);
+          customWorkTimes.RemoveRange(settingsToRemove);
           globalUpdater.SetWorkTimeCustomWorkTime(customWorkTimes);
           await globalUpdater.CommitAsync(cancellationToken).ConfigureAwait(false);
         }
       }
       else
       {
-        var globalUpdater = await _globalAppSettings.GetUpdaterForGlobalScopeAsync();
-        using var _ = globalUpdater;
+        using var globalUpdater = await _globalAppSettings.GetUpdaterForGlobalScopeAsync();
         var customWorkTimes = globalUpdater.GetWorkTimeCustomWorkTime();
-        var newSettings = customWorkTimes.Where(settings => settings.UserId == userId).ToArray();
-        if (newSettings.Any())
+        var settingsToRemove = customWorkTimes.Where(settings => settings.UserId == userId).ToArray();
+        if (settingsToRemove.Any())
         {
-          customWorkTimes.RemoveRange(newSettings);
+          customWorkTimes.RemoveRange(settingsToRemove);
           globalUpdater.SetWorkTimeCustomWorkTime(customWorkTimes);
           await globalUpdater.CommitAsync(cancellationToken).ConfigureAwait(false);
         }

@@ -13,7 +13,7 @@ namespace Oblatix.CyveTor.Server.Users
 {
     public partial class UserService : IUserService
     {
-        public async Task<GetOrCreateUserResult> GetOrCreateUserAsync(Shared.Users.IUserSource userSource, CancellationToken cancellationToken)
+        public async Task<GetOrCreateUserResult> GetOrCreateUserAsync(IUserSource userSource, CancellationToken cancellationToken)
         {
             using var t = Profiler.Task("UserService.GetOrCreateUserAsync");
 
@@ -101,7 +101,7 @@ namespace Oblatix.CyveTor.Server.Users
             return count < limit;
         }
 
-        public async Task<ServerUser?> LockUserAsync(Shared.Users.IUserSource user, CancellationToken cancellationToken)
+        public async Task<ServerUser?> LockUserAsync(IUserSource user, CancellationToken cancellationToken)
         {
             using var t = Profiler.Task("UserService.LockUserAsync");
 
@@ -111,16 +111,14 @@ namespace Oblatix.CyveTor.Server.Users
                 throw new ArgumentException("LockUser arguments are missing.");
 
             var users = await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey(cyveTorUser.UserType, cyveTorUser.UserKey), cancellationToken).ConfigureAwait(false);
-            var userById = users.SingleOrDefault();
-            if (userById == null)
+            var existingUser = users.SingleOrDefault();
+            if (existingUser == null)
                 return null;
 
             // Only the hash of the lock secret is stored.
-            var lockedUser = userById.Lock(SecretHasher.Hash(cyveTorUser.LockSecret));
+            var lockedUser = existingUser.Lock(SecretHasher.Hash(cyveTorUser.LockSecret));
 
-            var result = await _userDatabase.SaveAsync(lockedUser, cancellationToken).ConfigureAwait(false);
-
-            return result;
+            return await _userDatabase.SaveAsync(lockedUser, cancellationToken).ConfigureAwait(false);
         }
     }
 }

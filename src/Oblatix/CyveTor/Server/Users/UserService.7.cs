@@ -30,9 +30,9 @@ namespace Oblatix.CyveTor.Server.Users
             // Only users holding a reset secret qualify; a missing reset date counts as expired.
             // Otherwise the age must exceed one whole day in local time, so a request made 24.5
             // hours ago is removed but one made 23 hours ago stays.
-            foreach (var a in allUsers.Where(a => a.PasswordResetSecret != null && (!a.PasswordResetDate.HasValue || DateTime.Now.Subtract(a.PasswordResetDate.Value).TotalDays > 1)))
+            foreach (var user in allUsers.Where(a => a.PasswordResetSecret != null && (!a.PasswordResetDate.HasValue || DateTime.Now.Subtract(a.PasswordResetDate.Value).TotalDays > 1)))
             {
-                await _userDatabase.SaveAsync(a.RemoveResetPassword(), cancellationToken).ConfigureAwait(false);
+                await _userDatabase.SaveAsync(user.RemoveResetPassword(), cancellationToken).ConfigureAwait(false);
             }
         }
     }

@@ -26,7 +26,7 @@ namespace Oblatix.CyveTor.Server.Users
 			// Steps in this block run under a context for the removed user, with no authorization
 			// token and the user's settings scope. Team and later cleanup run after it is
 			// disposed.
-			using (var _userContextScope = _userContextScopeFactory.Create(
+			using (var userContextScope = _userContextScopeFactory.Create(
 				new UserContext(user, AuthorizationToken.NotSet, SettingsScopes.User(user.UserId))
 			))
 			{
@@ -40,7 +40,7 @@ namespace Oblatix.CyveTor.Server.Users
 
 				var allAnnualLeaves = await _annualLeaveDatabase.GetAllAsync(cancellationToken).ConfigureAwait(false);
 				// Every annual leave is loaded and filtered here by employee id.
-				var annualLeavesToDelete = allAnnualLeaves.Where(ual => ual.EmployeeId == user.UserId).ToArray();
+				var annualLeavesToDelete = allAnnualLeaves.Where(annualLeave => annualLeave.EmployeeId == user.UserId).ToArray();
 				foreach (var annualLeaveToDelete in annualLeavesToDelete)
 				{
 					// Each delete passes CancellationToken.None, so cancellation is not observed
@@ -56,8 +56,7 @@ namespace Oblatix.CyveTor.Server.Users
 					await _leaveTypeDatabase.DeleteAllForTenantAsync(cancellationToken).ConfigureAwait(false);
 					await _tagCombinationListDatabase.DeleteAllForTenantAsync(cancellationToken).ConfigureAwait(false);
 
-					var assignmentUpdater = await _assignmentUpdaterFactory.CreateAsync(cancellationToken).ConfigureAwait(false);
-					using (var updater = assignmentUpdater)
+					using (var assignmentUpdater = await _assignmentUpdaterFactory.CreateAsync(cancellationToken).ConfigureAwait(false))
 					{
 						assignmentUpdater.DeleteAll();
 						await assignmentUpdater.CommitAsync(cancellationToken).ConfigureAwait(false);
@@ -82,10 +81,9 @@ namespace Oblatix.CyveTor.Server.Users
 
 			await _screenshotsDiagnosticsService.DeleteScreenshotsForUserAsync(user.UserId.ToString(), cancellationToken).ConfigureAwait(false);
 
-			var userGlobalAppSettings = await _globalAppSettings
+			using (var userGlobalAppSettings = await _globalAppSettings
 				.GetUpdaterAsync(new[] { new SettingsScope("User", user.UserId.ToString()) }, null, cancellationToken)
-				.ConfigureAwait(false);
-			using (var updater = userGlobalAppSettings)
+				.ConfigureAwait(false))
 			{
 				// One commit applies the key deletions and the email-report cleanup together.
 				var allRootKeys = userGlobalAppSettings.GetAllRootKeys();
@@ -101,8 +99,7 @@ namespace Oblatix.CyveTor.Server.Users
 
 			if (!_multitenancySettings.Enabled)
 			{
-				var assignmentUpdater = await _assignmentUpdaterFactory.CreateAsync(cancellationToken).ConfigureAwait(false);
-				using (var updater = assignmentUpdater)
+				using (var assignmentUpdater = await _assignmentUpdaterFactory.CreateAsync(cancellationToken).ConfigureAwait(false))
 				{
 					assignmentUpdater.DeleteRange(entry => entry.UserId == user.UserId);
 					await assignmentUpdater.CommitAsync(cancellationToken).ConfigureAwait(false);

@@ -153,12 +153,12 @@ public partial class UserService : IUserService
             // The builder serves two purposes. Its length decides whether anything changed, and
             // its text lists the changed fields in the log. Unchanged users cause no database
             // write.
-            var needsUpdate = new StringBuilder();
+            var changedFields = new StringBuilder();
 
             if (user.IdentityProviderType != ServerUserIdentityProviderType.ActiveDirectory)
             {
                 user.IdentityProviderType = ServerUserIdentityProviderType.ActiveDirectory;
-                needsUpdate.AppendLine("  - IdentityProviderType");
+                changedFields.AppendLine("  - IdentityProviderType");
             }
 
             // Null from the directory counts as a value too. A given name missing in the directory
@@ -166,16 +166,16 @@ public partial class UserService : IUserService
             if (newFirstName != user.FirstName)
             {
                 user.FirstName = newFirstName;
-                needsUpdate.AppendLine("  - FirstName");
+                changedFields.AppendLine("  - FirstName");
             }
 
             if (newLastName != user.LastName)
             {
                 user.LastName = newLastName;
-                needsUpdate.AppendLine("  - LastName");
+                changedFields.AppendLine("  - LastName");
             }
 
-            if (needsUpdate.Length != 0)
+            if (changedFields.Length != 0)
             {
                 // This only asserts and does not stop the save below.
                 if (user.HasIdentityProviderConnection && samAccountName.IsNullOrEmpty())
@@ -186,7 +186,7 @@ public partial class UserService : IUserService
 
                 await _userDatabase.EditInAllServersAsync(user, cancellationToken);
 
-                _logger.LogInformation("User {Name} was updated. Values:\n{Values}", user.ToDiagnosticsString(), needsUpdate.ToString());
+                _logger.LogInformation("User {Name} was updated. Values:\n{Values}", user.ToDiagnosticsString(), changedFields.ToString());
             }
         }
     }
@@ -254,10 +254,10 @@ public partial class UserService : IUserService
                         await _userDatabase.EditInAllServersAsync(duplicate, cancellationToken);
                     }
 
-                    _logger.LogInformation("User {OldName} was renamed to {NewVsername}", oldCyveTorName, newCyveTorName);
+                    _logger.LogInformation("User {OldName} was renamed to {NewUsername}", oldCyveTorName, newCyveTorName);
                 }
             }
-            catch (IdentityNotMappedException e)
+            catch (IdentityNotMappedException)
             {
                 _logger.LogInformation("User {User} is most likely a domain master", user.ToDiagnosticsString());
             }

@@ -46,12 +46,12 @@ public class WindowsUserFinder : IWindowsUserFinder
         {
           // Local machine accounts are searched before the domain; the first non-null display name
           // wins.
-          foreach (var ct in new[] { ContextType.Machine, ContextType.Domain })
+          foreach (var contextType in new[] { ContextType.Machine, ContextType.Domain })
           {
             // Cancellation is checked around each lookup because the directory call itself takes
             // no token.
             cancellationToken.ThrowIfCancellationRequested();
-            var displayName = GetDisplayName(securityIdentifier, ct);
+            var displayName = GetDisplayName(securityIdentifier, contextType);
             cancellationToken.ThrowIfCancellationRequested();
             if (displayName != null)
             {
@@ -79,10 +79,10 @@ public class WindowsUserFinder : IWindowsUserFinder
       using var context = new PrincipalContext(contextType);
       // Each context is disposed after one lookup; a failure here is logged and returns null so
       // the next context is still tried.
-      using var sidU = UserPrincipal.FindByIdentity(context, securityIdentifier);
+      using var principal = UserPrincipal.FindByIdentity(context, securityIdentifier);
 
-      if (sidU != null)
-        return sidU.DisplayName;
+      if (principal != null)
+        return principal.DisplayName;
     }
     catch (Exception ex)
     {

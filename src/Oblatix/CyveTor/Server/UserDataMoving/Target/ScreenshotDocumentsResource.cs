@@ -13,9 +13,9 @@ public class ScreenshotDocumentsResource
 
   public long Sequence { get; set; }
 
-  public static ScreenshotDocumentsResource Create(string OpenIdConnectUserId, string environmentId, DateTimeOffset screenshotTime, long sequence) => new()
+  public static ScreenshotDocumentsResource Create(string openIdConnectUserId, string environmentId, DateTimeOffset screenshotTime, long sequence) => new()
   {
-    OpenIdConnectUserId = OpenIdConnectUserId,
+    OpenIdConnectUserId = openIdConnectUserId,
     EnvironmentId = environmentId,
     ScreenshotTime = screenshotTime,
     Sequence = sequence,

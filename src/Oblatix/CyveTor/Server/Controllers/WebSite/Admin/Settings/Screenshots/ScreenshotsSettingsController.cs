@@ -62,19 +62,19 @@ namespace Oblatix.CyveTor.Server.Controllers.WebSite.Admin.Settings.Screenshots
 
             if (screenshotsEnabled)
             {
-                using ( var globalAppSettings = await _globalAppSettings.GetUpdaterForGlobalScopeAsync())
+                using (var updater = await _globalAppSettings.GetUpdaterForGlobalScopeAsync())
                 {
-                    globalAppSettings.SetScreenshotsSettings(
+                    updater.SetScreenshotsSettings(
                         new ScreenshotsSettings(true, isPathDefault ? null : path, null, daysLimitValue, true));
-                    await globalAppSettings.CommitAsync();
+                    await updater.CommitAsync();
                 }
             }
             else
             {
-                using (var globalAppSettings = await _globalAppSettings.GetUpdaterForGlobalScopeAsync())
+                using (var updater = await _globalAppSettings.GetUpdaterForGlobalScopeAsync())
                 {
-                    globalAppSettings.SetScreenshotsEnabled(screenshotsEnabled);
-                    await globalAppSettings.CommitAsync();
+                    updater.SetScreenshotsEnabled(screenshotsEnabled);
+                    await updater.CommitAsync();
                 }
             }
         }

@@ -26,7 +26,7 @@ namespace Oblatix.CyveTor.Server.Users
 			// Steps in this block run under a context for the removed user, with no authorization
 			// token and the user's settings scope. Team and later cleanup run after it is
 			// disposed.
-			using (var userContextScope = _userContextScopeFactory.Create(
+			using (_userContextScopeFactory.Create(
 				new UserContext(user, AuthorizationToken.NotSet, SettingsScopes.User(user.UserId))
 			))
 			{
